@@ -81,8 +81,12 @@ namespace GarlaNor
 
         public void notify_click(object sender, EventArgs e)
         {
+            // Under Mono, showing a window hidden while minimized raises SizeChanged while it still
+            // reads as minimized, which would hide it again; the handler waits until it is restored.
+            this.SizeChanged -= new EventHandler(main_SizeChanged);
             this.Visible = true;
             WindowState = FormWindowState.Normal;
+            this.SizeChanged += new EventHandler(main_SizeChanged);
         }
 
         private void main_SizeChanged(object sender, EventArgs e)
@@ -132,7 +136,7 @@ namespace GarlaNor
             try {
                 // The session table is recreated on every Listen, so a restart forgets earlier
                 // endpoints.
-                _sessionTable = new Hashtable(53);
+                _sessionTable = Hashtable.Synchronized(new Hashtable(53));
                 newsock.Bind(localEP);
                 newsock.Listen(10);
                 newsock.BeginAccept(new AsyncCallback(OnConnectRequest), newsock);
@@ -145,19 +149,30 @@ namespace GarlaNor
 
         public void OnConnectRequest(IAsyncResult ar)
         {
-            server = (Socket)ar.AsyncState;
-            Client = server.EndAccept(ar);
+            // Each accepted connection keeps its own socket and endpoint in locals, so its loop
+            // never reads or names another client's.
+            Socket server = (Socket)ar.AsyncState;
+            Socket Client;
+            try
+            {
+                Client = server.EndAccept(ar);
+            }
+            catch
+            {
+                // Stopping the service closes the listening socket, which ends the pending accept.
+                return;
+            }
             string welmsg = "ok,sir,we are online,battle control on line";
             DateTimeOffset times = DateTimeOffset.Now;
             // This buffer is sized from the welcome text and reused for receiving, so each Receive
             // reads at most that many bytes.
             byte[] msg = System.Text.Encoding.UTF8.GetBytes(welmsg); 
-            remote = Client.RemoteEndPoint;
-            showClientMsg(Client.RemoteEndPoint.ToString() + "连接成功。" + times.ToString("G") + "\r\n");
+            EndPoint remote = Client.RemoteEndPoint;
+            showClientMsg(remote.ToString() + "连接成功。" + times.ToString("G") + "\r\n");
             try
             {
                 // Hashtable.Add throws on a duplicate endpoint; the empty catch ignores that.
-                _sessionTable.Add(Client.RemoteEndPoint, null);
+                _sessionTable.Add(remote, Client);
             }
             catch
             {
@@ -174,7 +189,7 @@ namespace GarlaNor
                     int recv = Client.Receive(msg);
                     if (recv == 0)
                     {
-                        _sessionTable.Remove(Client.RemoteEndPoint);
+                        _sessionTable.Remove(remote);
                         break;
                     }
                     string datain = System.Text.Encoding.UTF8.GetString(msg, 0, recv);
@@ -199,7 +214,7 @@ namespace GarlaNor
                 {
                     // Any receive or parse exception drops the session and stops reading from this
                     // client.
-                    _sessionTable.Remove(Client.RemoteEndPoint);
+                    _sessionTable.Remove(remote);
                     break;
                 }
                 
@@ -242,6 +257,14 @@ namespace GarlaNor
         {
             socketThread.Interrupt();
             socketThread.Abort();
+            newsock.Close();
+            lock (_sessionTable.SyncRoot)
+            {
+                foreach (Socket s in _sessionTable.Values)
+                {
+                    s.Close();
+                }
+            }
             detail.Text="服务已停止，客户端连接已断开";
             ServerStart.Enabled = true;
             ServerStop.Enabled = false;
@@ -331,6 +354,9 @@ namespace GarlaNor
             if (disposing && (components != null))
             {
                 components.Dispose();
+                // Mono's NotifyIcon does not join the container it is given, so it is disposed here;
+                // left to its finalizer, it fails at exit.
+                notify.Dispose();
             }
             base.Dispose(disposing);
         }
@@ -405,6 +431,7 @@ namespace GarlaNor
             // 
             // notify
             // 
+            this.notify.Icon = this.Icon;
             this.notify.Text = "notifyIcon1";
             this.notify.Visible = true;
             // 
@@ -463,6 +490,7 @@ namespace GarlaNor
             this.Controls.Add(this.detail);
             this.Name = "main";
             this.Text = "Contoso Telecom http://contoso.example/ ";
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.main_FormClosing);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
