@@ -21,11 +21,8 @@ namespace GarlaNor
     {
         public Thread socketThread;
         public Socket newsock;
-        public Socket server;
-        public Socket Client;
         public IPEndPoint localEP;
         public int localPort;
-        public EndPoint remote;
         public Hashtable _sessionTable;
         public delegate void MyInvoke (string str);
         public bool m_Listening = false;
