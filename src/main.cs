@@ -7,6 +7,7 @@ using System.Text;
 using System.Drawing;
 using System.Collections;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using ZedGraph;
 using GarlaNor.Properties;
@@ -129,11 +130,11 @@ namespace GarlaNor
             newsock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             // ReuseAddress lets the port be bound again after a stop and restart.
             newsock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            localEP = new IPEndPoint(IPAddress.Any, setPort);
             try {
                 // The session table is recreated on every Listen, so a restart forgets earlier
                 // endpoints.
                 _sessionTable = Hashtable.Synchronized(new Hashtable(53));
+                localEP = new IPEndPoint(IPAddress.Any, setPort);
                 newsock.Bind(localEP);
                 newsock.Listen(10);
                 newsock.BeginAccept(new AsyncCallback(OnConnectRequest), newsock);
@@ -191,7 +192,7 @@ namespace GarlaNor
                     }
                     string datain = System.Text.Encoding.UTF8.GetString(msg, 0, recv);
                     string ip = Client.RemoteEndPoint.ToString();
-                    showClientMsg(ip + "  "+times.ToString("G")+"   " + datain + "\r\n");
+                    showClientMsg(ip + "  "+DateTimeOffset.Now.ToString("G")+"   " + datain + "\r\n");
                     if(datain.IndexOf("temperature:")!=-1&&datain.IndexOf("#")!=-1)
                     {
                         // Takes exactly four characters after the 12-character "temperature:" tag,
@@ -216,6 +217,7 @@ namespace GarlaNor
                 }
                 
             }
+            Client.Close();
         }
 
         private void main_FormClosing(object sender, FormClosingEventArgs e)
@@ -239,6 +241,11 @@ namespace GarlaNor
 
         private void ServerStart_Click_1(object sender, EventArgs e)
         {
+            if (!int.TryParse(Port.Text, out setPort))
+            {
+                showClientMsg("端口无效\r\n");
+                return;
+            }
             Settings.Default.Port = Port.Text.ToString();
             Settings.Default.Save();
             setPort = int.Parse(Settings.Default.Port);
@@ -266,6 +273,7 @@ namespace GarlaNor
             ServerStart.Enabled = true;
             ServerStop.Enabled = false;
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void array_push(string pushin,string[] pushlist)
         {
             // Fills slots 0 to 19 in order; after that pushtop stays at 20 and the newest value is
@@ -316,6 +324,7 @@ namespace GarlaNor
 
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void timer1_Tick(object sender, EventArgs e)
         {
             zedGraphControl1.GraphPane.XAxis.Scale.MaxAuto=true;

@@ -155,8 +155,20 @@ public class MainTests : IDisposable
     }
 
     [Fact]
-    public void StartService_BindErrorIsLogged()
+    public void StartService_BadPortOrBindErrorIsLogged()
     {
+        Settings.Default.Reload();
+        string saved = Settings.Default.Port;
+        Get<TextBox>("Port").Text = "abc";
+        Get<Button>("ServerStart").PerformClick();
+        Assert.Equal("端口无效\n", Text("detail"));
+        Assert.True(Get<Button>("ServerStart").Enabled);
+        Settings.Default.Reload();
+        Assert.Equal(saved, Settings.Default.Port);
+        // Out of range: the error is logged, not thrown on the listener thread.
+        Start(70000);
+        PumpUntil(() => Text("detail").Length > "服务已启动，等待客户端连接".Length);
+        Get<Button>("ServerStop").PerformClick();
         TcpListener taken = new TcpListener(IPAddress.Any, FreePort());
         taken.Start();
         try
@@ -230,10 +242,15 @@ public class MainTests : IDisposable
         using (TcpClient b = Connect(port))
         {
             IPEndPoint aEnd = (IPEndPoint)a.Client.LocalEndPoint, bEnd = (IPEndPoint)b.Client.LocalEndPoint;
+            string log = Text("detail"), connected = aEnd + "连接成功。";
+            string connectedAt = log.Substring(log.IndexOf(connected) + connected.Length).Split('\n')[0];
+            Thread.Sleep(1000);
+            // A message carries its own arrival time, not the time its client connected.
+            Assert.DoesNotContain(connectedAt, Send(a, "temperature:29.0#"));
             Assert.StartsWith(aEnd + "  ", Send(a, "temperature:30.0#"));
             Assert.StartsWith(bEnd + "  ", Send(b, "temperature:21.5#"));
             Assert.StartsWith(aEnd + "  ", Send(a, "temperature:31.0#"));
-            PumpUntil(() => Listed() == "30.0 21.5 31.0");
+            PumpUntil(() => Listed() == "29.0 30.0 21.5 31.0");
             a.Close();
             PumpUntil(() => !form._sessionTable.ContainsKey(aEnd));
             Assert.True(form._sessionTable.ContainsKey(bEnd));
