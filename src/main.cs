@@ -248,7 +248,6 @@ namespace GarlaNor
             }
             Settings.Default.Port = Port.Text.ToString();
             Settings.Default.Save();
-            setPort = int.Parse(Settings.Default.Port);
             ThreadStart threadStart = new ThreadStart(this.Listen);
             socketThread = new Thread(threadStart);
             socketThread.Start();
