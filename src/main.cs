@@ -246,7 +246,7 @@ namespace GarlaNor
                 showClientMsg("端口无效\r\n");
                 return;
             }
-            Settings.Default.Port = Port.Text.ToString();
+            Settings.Default.Port = Port.Text;
             Settings.Default.Save();
             ThreadStart threadStart = new ThreadStart(this.Listen);
             socketThread = new Thread(threadStart);
@@ -328,7 +328,7 @@ namespace GarlaNor
         {
             zedGraphControl1.GraphPane.XAxis.Scale.MaxAuto=true;
             // XDate turns the current time into the double that ZedGraph uses for dates.
-            double x = (double)new XDate(DateTime.Now);
+            double x = new XDate(DateTime.Now);
             double y = 0;
             int topid=0;
             // Reads the newest reading; before any push this is slot 0, still null, so a 0 is
