@@ -98,9 +98,6 @@ namespace GarlaNor
         }
         public void showClientMsg(string msg)
         {
-            string m = msg;
-            string[] msglist = m.Split(',');
-
             // Calls from socket threads are marshalled to the UI thread by re-entering this method
             // through Invoke.
             if(detail.InvokeRequired)
@@ -121,7 +118,7 @@ namespace GarlaNor
             zedGraphControl1.GraphPane.YAxis.Title.Text = "温度";
             // DateAsOrdinal spaces points evenly by index, not by their time gaps.
             zedGraphControl1.GraphPane.XAxis.Type = AxisType.DateAsOrdinal;
-            LineItem myCurve = zedGraphControl1.GraphPane.AddCurve("温度统计图",
+            zedGraphControl1.GraphPane.AddCurve("温度统计图",
                 list, Color.DarkGreen, SymbolType.None);
             
         }
